@@ -14,10 +14,9 @@ if [ -z "$(ls /usr/lib/postgresql 2>/dev/null)" ]; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq postgresql >/dev/null
 fi
 version=$(ls /usr/lib/postgresql | sort -n | tail -n 1)
-pg_lsclusters -h | awk -v v="$version" '$1 == v && $2 == "main" { found = 1 } END { exit !found }' \
-  || pg_createcluster "$version" main >/dev/null
-pg_lsclusters -h | awk -v v="$version" '$1 == v && $2 == "main" && $4 == "online" { found = 1 } END { exit !found }' \
-  || pg_ctlcluster "$version" main start
+cluster_status() { pg_lsclusters -h | awk -v v="$version" '$1 == v && $2 == "main" { print $4 }'; }
+[ -n "$(cluster_status)" ] || pg_createcluster "$version" main >/dev/null
+[ "$(cluster_status)" = online ] || pg_ctlcluster "$version" main start
 
 psql_admin() { runuser -u postgres -- psql -X -q -v ON_ERROR_STOP=1 -v role="$role" "$@"; }
 

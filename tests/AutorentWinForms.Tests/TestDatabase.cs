@@ -1,4 +1,3 @@
-using AutorentWinForms;
 using Xunit;
 
 // Every database test empties the same database first, so they must not run side by side.
