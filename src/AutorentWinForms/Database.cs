@@ -113,7 +113,8 @@ public sealed class Database : IDisposable
         RETURNS TEXT
         LANGUAGE sql
         AS $$
-          SELECT COALESCE((SELECT value FROM app_context WHERE key = 'current_user'), current_user::text)
+          SELECT COALESCE(NULLIF(current_setting('autorent.current_user', true), ''),
+                          (SELECT value FROM app_context WHERE key = 'current_user'), current_user::text)
         $$;
 
         CREATE OR REPLACE FUNCTION fn_autorent_audit()
@@ -178,7 +179,8 @@ public sealed class Database : IDisposable
     /// <summary>
     /// Writes the login into app_context so fn_autorent_current_user, and through it the audit
     /// triggers, stamp later changes with this user instead of 'system'. The row is shared by every
-    /// connection to this database, not per session.
+    /// connection to this database, so each connection this instance opens also carries the login
+    /// as autorent.current_user, which the function reads first.
     /// </summary>
     public void SetSession(UserSession session)
     {
@@ -283,6 +285,12 @@ public sealed class Database : IDisposable
     {
         var connection = new NpgsqlConnection(_connectionString);
         connection.Open();
+        if (_session != null)
+        {
+            using var command = new NpgsqlCommand("SELECT set_config('autorent.current_user', @login, false)", connection);
+            AddParameters(command, new Dictionary<string, object?> { ["@login"] = _session.Login });
+            command.ExecuteNonQuery();
+        }
         return connection;
     }
 
@@ -299,19 +307,22 @@ public sealed class Database : IDisposable
     private void Seed()
     {
         // Seeds brands, cars, clients and rentals only when brand is empty; the car and rental
-        // rows refer to brand and car ids 1 to 8 and 1 to 10, so they rely on a fresh sequence
-        // starting at 1.
+        // rows refer to brand, car and client ids 1 to 8, 1 to 10 and 1 to 8, so the sequences are
+        // first set back past what is left, which restarts them at 1 once those rows were deleted.
         if (ExecuteScalarInt("SELECT COUNT(*) FROM brand") == 0)
         {
+            ExecuteNonQuery(@"SELECT setval(pg_get_serial_sequence('brand', 'brand_id'), COALESCE(MAX(brand_id), 0) + 1, false) FROM brand;
+SELECT setval(pg_get_serial_sequence('car', 'car_id'), COALESCE(MAX(car_id), 0) + 1, false) FROM car;
+SELECT setval(pg_get_serial_sequence('client', 'client_id'), COALESCE(MAX(client_id), 0) + 1, false) FROM client;");
             ExecuteNonQuery(@"INSERT INTO brand(name,country) VALUES
 ('Toyota','Япония'),('BMW','Германия'),('Lada','Россия'),('Hyundai','Корея'),
 ('Mercedes-Benz','Германия'),('Kia','Корея'),('Ford','США'),('Skoda','Чехия');
 
 INSERT INTO car(license_plate,brand_id,year,daily_rate,status) VALUES
 ('А123БВ77',1,2021,3500,'Свободен'),('В456ГД77',2,2020,5500,'В аренде'),
-('Е789ЖЗ99',3,2019,1800,'Свободен'),('К321ЛМ50',4,2022,2900,'На ТО'),
+('Е789ЖЗ99',3,2019,1800,'В аренде'),('К321ЛМ50',4,2022,2900,'На ТО'),
 ('М001НО77',5,2023,7200,'Свободен'),('Р555СТ77',6,2021,2600,'Свободен'),
-('У888ФХ50',1,2020,3200,'В аренде'),('Х111ЦЧ77',7,2018,3000,'Свободен'),
+('У888ФХ50',1,2020,3200,'В аренде'),('Х111ЦЧ77',7,2018,3000,'В аренде'),
 ('Ш222ЩЭ99',8,2022,2400,'На ТО'),('Ю333ЯА77',4,2023,3100,'Свободен');
 
 INSERT INTO client(full_name,phone,address,license_no) VALUES

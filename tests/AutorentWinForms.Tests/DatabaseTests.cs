@@ -35,6 +35,8 @@ public class DatabaseTests
     {
         var db = TestDatabase.Fresh();
         db.SetSession(new UserSession(2, "manager", "Менеджер проката", "manager"));
+        // A second user signing in on another instance meanwhile doesn't take over these changes.
+        new Database(TestDatabase.ConnectionString).SetSession(new UserSession(3, "viewer", "Аналитик", "viewer"));
 
         var id = db.ExecuteScalarInt("INSERT INTO client(full_name) VALUES('Петров Пётр') RETURNING client_id");
         db.ExecuteNonQuery("UPDATE client SET phone = '+7(900)000-00-00' WHERE client_id = @id",
@@ -65,7 +67,7 @@ public class DatabaseTests
         var db = TestDatabase.Fresh();
         var ivanov = new Dictionary<string, object?> { ["name"] = "Иванов Алексей Петрович" };
 
-        Assert.Equal(6, db.Query("SELECT * FROM v_available_cars").Rows.Count);
+        Assert.Equal(4, db.Query("SELECT * FROM v_available_cars").Rows.Count);
         Assert.Equal(new[] { "В456ГД77", "М001НО77" },
             db.Query("SELECT license_plate FROM v_rentals_full WHERE client_name = @name ORDER BY rental_id", ivanov)
                 .Rows.Cast<DataRow>().Select(row => (string)row["license_plate"]));
